@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("SOLLEVO.MarkProtocol.Tests")]
+[assembly: InternalsVisibleTo("RemoteCast.Protocol.Tests")]
