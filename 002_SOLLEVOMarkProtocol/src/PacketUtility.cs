@@ -49,7 +49,7 @@ namespace SOLLEVO.MarkProtocol {
                     m_messageSerialNo = 0;
                 }
 
-                var result = Enumerable.Range(m_messageSerialNo, count).Select(a => (ushort)a);
+                var result = Enumerable.Range(m_messageSerialNo + 1, count).Select(a => (ushort)a);
 
                 m_messageSerialNo += count;
 

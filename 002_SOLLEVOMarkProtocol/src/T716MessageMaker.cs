@@ -34,7 +34,7 @@ namespace SOLLEVO.MarkProtocol {
         public IMarkMessage MakeClientSlideShowMessage(string clientID, System.Guid sessionGuid, bool isFake, int slidecount, int pageNo, long hwnd, int left, int top, int width, int height, string version) {
             return MakeT716MessageSinglePacket(
                 sessionGuid, 
-                (byte)SenderPlatform.PC_CLIENT,
+                (byte)SenderPlatform.Windows,
                 new T716_0x0101((ushort)slidecount, (ushort)pageNo, isFake, hwnd, left, top, width, height, version)
             );
         }
@@ -50,7 +50,7 @@ namespace SOLLEVO.MarkProtocol {
         public IMarkMessage MakeClientSlideQuitMessage(string clientID, System.Guid sessionGuid, long hwnd, bool isFake) {
             return MakeT716MessageSinglePacket(
                 sessionGuid, 
-                (byte)SenderPlatform.PC_CLIENT,
+                (byte)SenderPlatform.Windows,
                 new T716_0x0100(hwnd)
             );
         }
@@ -68,7 +68,7 @@ namespace SOLLEVO.MarkProtocol {
         public IMarkMessage MakeClientSlideNextMessage(string clientID, System.Guid sessionGuid, bool isFake, int slidecount, int pageNo, long hwnd) {
             return MakeT716MessageSinglePacket(
                 sessionGuid, 
-                (byte)SenderPlatform.PC_CLIENT,
+                (byte)SenderPlatform.Windows,
                 new T716_0x0110(hwnd, (ushort)pageNo)
             );
         }
@@ -83,7 +83,7 @@ namespace SOLLEVO.MarkProtocol {
         public IMarkMessage MakeClientHeartbeatMessage(string clientID, System.Guid sessionGuid, bool isFake) {
             return MakeT716MessageSinglePacket(
                 sessionGuid, 
-                (byte)SenderPlatform.PC_CLIENT,
+                (byte)SenderPlatform.Windows,
                 new T716_0x0001()
             );
         }
@@ -109,7 +109,7 @@ namespace SOLLEVO.MarkProtocol {
 
                 var messageBody = new T716_0x0200(hwnd, (ushort)pageNo, (ushort)width, (ushort)height, filePath, bytes);
 
-                var messages = MakeT716MessageMultiPackets(sessionGuid, (byte)SenderPlatform.PC_CLIENT, messageBody);
+                var messages = MakeT716MessageMultiPackets(sessionGuid, (byte)SenderPlatform.Windows, messageBody);
 
                 arr = messages;                
             }
@@ -131,7 +131,7 @@ namespace SOLLEVO.MarkProtocol {
         public IMarkMessage MakeServerSlideQuitMessage(string clientID, System.Guid sessionGuid, long hwnd) {
             return MakeT716MessageSinglePacket(
                 sessionGuid, 
-                (byte)SenderPlatform.PC_CLIENT,
+                (byte)SenderPlatform.Windows,
                 new T716_0x8100(hwnd)
             );
         }
@@ -146,7 +146,7 @@ namespace SOLLEVO.MarkProtocol {
         public IMarkMessage MakeServerSlideNextMessage(string clientID, System.Guid sessionGuid, long hwnd) {
             return MakeT716MessageSinglePacket(
                 sessionGuid, 
-                (byte)SenderPlatform.PC_CLIENT,
+                (byte)SenderPlatform.Windows,
                 new T716_0x8112(hwnd)
             );
         }
@@ -161,7 +161,7 @@ namespace SOLLEVO.MarkProtocol {
         public IMarkMessage MakeServerSlidePreviousMessage(string clientID, System.Guid sessionGuid, long hwnd) {
             return MakeT716MessageSinglePacket(
                 sessionGuid, 
-                (byte)SenderPlatform.PC_CLIENT,
+                (byte)SenderPlatform.Windows,
                 new T716_0x8111(hwnd)
             );
         }
@@ -176,7 +176,7 @@ namespace SOLLEVO.MarkProtocol {
         public IMarkMessage MakeClientAuthenticateMessage(string clientID, System.Guid sessionGuid, int linkType) {
             return MakeT716MessageSinglePacket(
                 sessionGuid, 
-                (byte)SenderPlatform.PC_CLIENT,
+                (byte)SenderPlatform.Windows,
                 new T716_0x0002((byte)linkType, clientID)
             );
         }
@@ -191,7 +191,7 @@ namespace SOLLEVO.MarkProtocol {
         public IMarkMessage MakeServerSlideActivateMessage(string clientID, System.Guid sessionGuid, long hwnd) {
             return MakeT716MessageSinglePacket(
                 sessionGuid, 
-                (byte)SenderPlatform.PC_CLIENT,
+                (byte)SenderPlatform.Windows,
                 new T716_0x8113(hwnd)
             );
         }
@@ -209,7 +209,7 @@ namespace SOLLEVO.MarkProtocol {
         public IMarkMessage MakeServerImageUploadMessage(string clientID, System.Guid sessionGuid, long hwnd, int pageNo, int width, int height) {
             return MakeT716MessageSinglePacket(
                 sessionGuid, 
-                (byte)SenderPlatform.PC_CLIENT,
+                (byte)SenderPlatform.Windows,
                 new T716_0x8200(hwnd, (ushort)pageNo, (ushort)width, (ushort)height)
             );
         }

@@ -54,24 +54,23 @@ namespace SOLLEVO.MarkProtocol
                         message.Height,
                         message.Version);
                 case XmlCommandMode.SlideShowEnd:
-                    // The window handle is cut to its low 16 bits here, while SlideImages keeps
-                    // the full long.
+                    // The full window handle is passed on, as the T716 bodies carry a long.
                     if (isServer)
-                        return new T716_0x0100((ushort)message.Hwnd);
+                        return new T716_0x0100(message.Hwnd);
                     else
-                        return new T716_0x8100((ushort)message.Hwnd);
+                        return new T716_0x8100(message.Hwnd);
                 case XmlCommandMode.SlidePageDown:
                     // Page down and page up give the same server body, so the direction is carried
                     // only by CurrentIndex.
                     if (isServer)
-                        return new T716_0x0110((ushort)message.CurrentIndex, (ushort)message.Hwnd);
+                        return new T716_0x0110(message.Hwnd, (ushort)message.CurrentIndex);
                     else
-                        return new T716_0x8112((ushort)message.Hwnd);
+                        return new T716_0x8112(message.Hwnd);
                 case XmlCommandMode.SlidePageUp:
                     if (isServer)
-                        return new T716_0x0110((ushort)message.CurrentIndex, (ushort)message.Hwnd);
+                        return new T716_0x0110(message.Hwnd, (ushort)message.CurrentIndex);
                     else
-                        return new T716_0x8111((ushort)message.Hwnd);
+                        return new T716_0x8111(message.Hwnd);
                 case XmlCommandMode.SlideImages:
                     return new T716_0x8200(message.Hwnd, (ushort)message.CurrentIndex, (ushort)message.Width, (ushort)message.Height);
                 case XmlCommandMode.FileSendBegin:
