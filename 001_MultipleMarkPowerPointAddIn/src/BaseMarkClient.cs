@@ -92,7 +92,10 @@ namespace MultipleMarkPowerPointAddIn
             // 下发放映
             Log.Info($"通知大板PPT开始放映，总页数：{slideShow.SlideCount}，当前页：{slideShow.CurrentPosition}");
             // Hooked before the start message is queued, so a page turn or exit right after
-            // starting is still reported.
+            // starting is still reported; unhooked first, as a show replayed after a reconnect is
+            // already hooked.
+            slideShow.Exited -= SlideShow_Exited;
+            slideShow.SlideTurned -= SlideShow_SlideTurned;
             slideShow.Exited += SlideShow_Exited;
             slideShow.SlideTurned += SlideShow_SlideTurned;
             // 通知大板开始放映
@@ -245,8 +248,8 @@ namespace MultipleMarkPowerPointAddIn
             Link2.EnqueueMessages(new XmlCommandMessage
             {
                 ClientID = ClientID,
-                Mode = XmlCommandMode.EndImages,
-                Platform = SenderPlatform.PC
+                Mode = XmlCommandMode.FileSendCompleted,
+                Platform = SenderPlatform.Windows
             });
         }
 
