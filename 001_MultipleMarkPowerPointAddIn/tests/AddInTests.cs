@@ -21,10 +21,7 @@ namespace MultipleMarkPowerPointAddIn.Tests
                 var addIn = Display.StartAddIn(Display.Arguments(display.Port, "RemoteIp"), true);
                 try
                 {
-                    var logins = display.Until((link, m) => m is T716_0x0002).Concat(display.Until((link, m) => m is T716_0x0002))
-                        .Where(x => x.Message is T716_0x0002).OrderBy(x => x.Link).Select(x => (T716_0x0002)x.Message).ToList();
-                    Assert.Equal(new[] { 0, 1 }, logins.Select(l => (int)l.LinkType));
-                    Assert.All(logins, l => Assert.Equal("pc-1", l.ClientID));
+                    display.AssertT716Logins();
 
                     var window = new Presentation(addIn.Application, 3).SlideShowSettings.Run();
                     var show = display.WaitFor<T716_0x0101>(0);
@@ -132,6 +129,32 @@ namespace MultipleMarkPowerPointAddIn.Tests
                 finally
                 {
                     addIn.Shutdown();
+                }
+            }
+        }
+
+        [Fact]
+        public void UsbConnectsThroughTheDongleOnceItIsPluggedIn()
+        {
+            using (var display = new Display(true))
+            {
+                Environment.SetEnvironmentVariable("USB_DONGLE_DISPLAY_IP", null);
+                var addIn = Display.StartAddIn(Display.Arguments(display.Port, "Usb"), true);
+                try
+                {
+                    Thread.Sleep(2500);
+                    Assert.Empty(display.Links);
+
+                    Environment.SetEnvironmentVariable("USB_DONGLE_DISPLAY_IP", "127.0.0.1");
+                    display.AssertT716Logins();
+                    var window = new Presentation(addIn.Application, 4).SlideShowSettings.Run();
+                    var show = display.WaitFor<T716_0x0101>(0);
+                    Assert.Equal(new long[] { 4, 1, window.HWND }, new long[] { show.TotalPage, show.PageNo, show.Hwnd });
+                }
+                finally
+                {
+                    addIn.Shutdown();
+                    Environment.SetEnvironmentVariable("USB_DONGLE_DISPLAY_IP", null);
                 }
             }
         }

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Microsoft.Office.Interop.PowerPoint;
 using Microsoft.Win32;
 using SOLLEVO.MarkProtocol;
+using Xunit;
 
 namespace MultipleMarkPowerPointAddIn.Tests
 {
@@ -95,6 +97,17 @@ namespace MultipleMarkPowerPointAddIn.Tests
         {
             var items = Until((l, m) => l == link && m is T body && (match == null || match(body)));
             return (T)items[items.Count - 1].Message;
+        }
+
+        /// <summary>
+        /// A T716 client logs in on its two links, as link types 0 and 1.
+        /// </summary>
+        public void AssertT716Logins()
+        {
+            var logins = Until((link, m) => m is T716_0x0002).Concat(Until((link, m) => m is T716_0x0002))
+                .Where(x => x.Message is T716_0x0002).OrderBy(x => x.Link).Select(x => (T716_0x0002)x.Message).ToList();
+            Assert.Equal(new[] { 0, 1 }, logins.Select(l => (int)l.LinkType));
+            Assert.All(logins, l => Assert.Equal("pc-1", l.ClientID));
         }
 
         public void Dispose()
