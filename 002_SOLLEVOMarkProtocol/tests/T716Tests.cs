@@ -81,19 +81,22 @@ namespace SOLLEVO.MarkProtocol.Tests
         public void BadFramesThrow()
         {
             var frame = maker.MakeClientHeartbeatMessage("dongle-1", session, false).WriteToBytes();
+            var raw = T716Utility.Decode(frame);
+            Func<byte[], byte[]> wrap = r => new byte[] { 0x7b }.Concat(T716Utility.Encode(r.Skip(1).Take(r.Length - 2).ToArray())).Concat(new byte[] { 0x7d }).ToArray();
 
-            var wrongCheck = (byte[])frame.Clone();
-            wrongCheck[wrongCheck.Length - 2] ^= 0x01;
-            var shortFrame = frame.Take(10).Concat(new byte[] { 0x7d }).ToArray();
-            var unknownType = (byte[])frame.Clone();
+            var wrongCheck = (byte[])raw.Clone();
+            wrongCheck[raw.Length - 2] ^= 0x01;
+            var unknownType = (byte[])raw.Clone();
             unknownType[2] = 0x77;
-            unknownType[unknownType.Length - 2] ^= 0x77;
+            unknownType[raw.Length - 2] = T716Utility.Verify(unknownType, 1, raw.Length - 2);
 
-            foreach (var bytes in new[] { wrongCheck, shortFrame, unknownType })
+            var cases = new[] { (wrap(wrongCheck), "校验码错误"), (frame.Take(10).Concat(new byte[] { 0x7d }).ToArray(), "数据包太短"), (wrap(unknownType), "未知消息ID") };
+            foreach (var (bytes, error) in cases)
             {
-                Assert.ThrowsAny<Exception>(() => BaseMessageHandler.CreateMessageHandler(true, true).HandleMessage(bytes));
+                var ex = Assert.ThrowsAny<Exception>(() => BaseMessageHandler.CreateMessageHandler(true, true).HandleMessage(bytes));
+                Assert.Contains(error, ex.Message);
             }
-            Assert.Single(Receive(BaseMessageHandler.CreateMessageHandler(true, true), frame));
+            Assert.Single(Receive(BaseMessageHandler.CreateMessageHandler(true, true), wrap(raw)));
         }
 
         [Fact]
