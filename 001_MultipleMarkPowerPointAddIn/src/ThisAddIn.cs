@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Runtime.Serialization.Json;
 using System.Text;
+using System.Threading;
 
 namespace MultipleMarkPowerPointAddIn
 {
@@ -138,12 +139,14 @@ namespace MultipleMarkPowerPointAddIn
         }
 
         /// <summary>
-        /// 连接断开后重新连接，除非插件正在关闭或客户端已被替换
+        /// 连接断开1秒后重新连接，除非插件正在关闭或客户端已被替换. The second lets the other
+        /// links of the client finish closing before new ones take their place.
         /// </summary>
         void Client_Closed(object sender, EventArgs e)
         {
             var client = (IMarkClient)sender;
-            Log.Info($"远程批注客户端已断开，内部错误：{client.IsInternalError}");
+            Log.Info($"远程批注客户端已断开，内部错误：{client.IsInternalError}，1秒后重新连接");
+            Thread.Sleep(1000);
             lock (m_syncRoot)
             {
                 if (m_isShutdown || client != m_client)

@@ -121,9 +121,16 @@ namespace MultipleMarkPowerPointAddIn.Tests
                     first.WaitFor<T716_0x0002>(1);
                     Display.WriteSetting("Arguments", Display.Arguments(second.Port, "RemoteIp"));
                     second.WaitFor<T716_0x0002>(1);
+                    var window = new Presentation(addIn.Application, 3).SlideShowSettings.Run();
+                    second.WaitFor<T716_0x0101>(0);
 
+                    // Connected again, the add-in replays the running show, then reports it once.
                     second.Links[0].Close();
-                    Assert.Equal(1, second.WaitFor<T716_0x0002>(3).LinkType);
+                    Assert.Equal(window.HWND, second.WaitFor<T716_0x0101>(2).Hwnd);
+                    window.View.Next();
+                    window.View.Exit();
+                    Assert.Single(second.Until((link, m) => link == 2 && m is T716_0x0100), x => x.Message is T716_0x0110);
+                    Assert.Equal(4, second.Links.Count);
                     Assert.Equal(2, first.Links.Count);
                 }
                 finally
