@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 
 namespace SOLLEVO.MarkProtocol {
     /// <summary>
@@ -44,9 +44,9 @@ namespace SOLLEVO.MarkProtocol {
         }
 
         /// <summary>
-        /// 消息体类型
+        /// 消息体类型：读取不加锁，故用线程安全的字典
         /// </summary>
-        private static readonly Dictionary<ushort, Type> T716MessageBodyCache = new Dictionary<ushort, Type>();
+        private static readonly ConcurrentDictionary<ushort, Type> T716MessageBodyCache = new ConcurrentDictionary<ushort, Type>();
 
         /// <summary>
         /// 获取消息体类型

@@ -234,7 +234,7 @@ namespace SOLLEVO.MarkProtocol
         private void HandleFile(byte[] buffer)
         {
             int remainIndex = 0;
-            if (this.m_fileBytes != null && this.m_fileOffset < this.m_fileSize)
+            if (this.m_fileBytes != null && this.m_fileOffset <= this.m_fileSize)
             {
                 // Only the missing part is taken, e.g. size 1000, offset 900, 300 bytes in gives
                 // 100 file bytes and 200 for commands.
@@ -246,8 +246,7 @@ namespace SOLLEVO.MarkProtocol
                 EnsureFileCapacity(this.m_fileOffset + length);
                 Buffer.BlockCopy(buffer, 0, this.m_fileBytes, this.m_fileOffset, length);
                 this.m_fileOffset += length;
-                // A file with size 0 never gets here because offset < size fails, so it does not
-                // raise an image message and stays pending.
+                // A file with size 0 is complete at once, with no bytes taken.
                 if (this.m_fileOffset == this.m_fileSize)
                 {
                     // Page, width and height are cast to ushort, so values outside 0..65535,

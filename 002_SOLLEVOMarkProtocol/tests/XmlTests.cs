@@ -55,6 +55,14 @@ namespace SOLLEVO.MarkProtocol.Tests
             Assert.Equal(image, body.ImageBuffer);
             Assert.Equal(new object[] { Hwnd, (ushort)5, (ushort)1920, (ushort)1080, file },
                 new object[] { body.Hwnd, body.PageNo, body.Width, body.Height, body.ImageName });
+
+            // An empty file is complete at once, and a command cut after it still arrives.
+            File.WriteAllBytes(file, new byte[0]);
+            stream = Join(maker.MakeClientImageUploadMessage("dongle-1", Guid.Empty, false, 12, 6, Hwnd, 1920, 1080, file)
+                .Append(maker.MakeClientSlideNextMessage("dongle-1", Guid.Empty, false, 12, 4, Hwnd)));
+            received = Receive(BaseMessageHandler.CreateMessageHandler(false, true), stream.Take(stream.Length - 30).ToArray(), stream.Skip(stream.Length - 30).ToArray());
+            Assert.Equal(new ushort[] { 2, 0x0200, 2, 0x0110 }, received.Select(e => e.Message.MessageType));
+            Assert.Empty(((T716_0x0200)received[1].Message).ImageBuffer);
         }
 
         [Fact]
