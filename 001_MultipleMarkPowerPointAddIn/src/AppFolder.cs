@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -38,9 +39,9 @@ namespace MultipleMarkPowerPointAddIn
             m_dataFolder = Path.Combine(ProductFolder, "MarkClient");
             m_logFolder = Path.Combine(DataFolder, "Log");
             // One folder per process start, named by the start time down to the tenth of a
-            // microsecond, so two add-in instances do not share a temp folder. ClearTempFolder
-            // deletes every sibling of it.
-            m_tempFolder = Path.Combine(DataFolder, string.Format(@"Temp\{0:yy.MM.dd,HH-mm-ss,fffffff}", DateTime.Now));
+            // microsecond and by the process ID, so two add-in instances do not share a temp
+            // folder. ClearTempFolder deletes every sibling of it whose process is not running.
+            m_tempFolder = Path.Combine(DataFolder, string.Format(@"Temp\{0:yy.MM.dd,HH-mm-ss,fffffff}_{1}", DateTime.Now, Process.GetCurrentProcess().Id));
             m_configFolder = Path.Combine(DataFolder, "Config");
 
             //执行一些清理工作
@@ -130,7 +131,7 @@ namespace MultipleMarkPowerPointAddIn
                 string currentTempfolder = Path.GetFullPath(TempFolder);
                 string parentFolder = Directory.GetParent(currentTempfolder).FullName;
                 IEnumerable<string> foldersToDelete = Directory.GetDirectories(parentFolder)
-                    .Where(x => !(Path.GetFullPath(x).Equals(currentTempfolder, StringComparison.InvariantCultureIgnoreCase)));//所有非当前临时文件夹均要删除
+                    .Where(x => !(Path.GetFullPath(x).Equals(currentTempfolder, StringComparison.InvariantCultureIgnoreCase)) && !IsProcessRunning(x));//所有非当前、且其进程已退出的临时文件夹均要删除
                 foreach (string folder in foldersToDelete.ToArray())
                 {
                     ClearDirectory(folder);
@@ -193,6 +194,27 @@ namespace MultipleMarkPowerPointAddIn
                 Directory.Delete(directory, true);//可能会存在权限问题，所以还是全部清空文件夹内容的方式较为理想
             }
             catch { }
+        }
+
+        /// <summary>
+        /// 临时文件夹名以进程ID结尾，该进程仍在运行则文件夹仍在使用
+        /// </summary>
+        private static bool IsProcessRunning(string folder)
+        {
+            int processId;
+            if (!int.TryParse(folder.Substring(folder.LastIndexOf('_') + 1), out processId))
+            {
+                return false;
+            }
+            try
+            {
+                Process.GetProcessById(processId);
+                return true;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
         }
 
         /// <summary>

@@ -78,9 +78,6 @@ namespace MultipleMarkPowerPointAddIn
         private void ThreadReceive()
         {
             Log.Info($"[{LinkID}]接收线程已启动");
-            // Set back to 1 when the receive thread starts, so a link closed before Start is open
-            // again here.
-            m_conntected = 1;
             while (m_conntected == 1)
             {
                 int count = 0;
@@ -226,11 +223,12 @@ namespace MultipleMarkPowerPointAddIn
 
             lock (this.m_sendQueue)
             {
-                // Returns after at most 200 ms.
                 _syncWaitHandle.Reset();
                 this.m_sendQueue.Enqueue(message);
-                _syncWaitHandle.WaitOne(200);
             }
+            // Waits outside the lock, which the send thread needs to drain the queue, and returns
+            // after at most 200 ms.
+            _syncWaitHandle.WaitOne(200);
         }
 
         public virtual void Close()
@@ -245,6 +243,9 @@ namespace MultipleMarkPowerPointAddIn
 
         public virtual void Start()
         {
+            // Set back to 1 before the threads start, so a link closed before Start is open again,
+            // and one closed after it stays closed.
+            m_conntected = 1;
             StartReceive();
             StartSend();
         }

@@ -163,7 +163,8 @@ namespace MultipleMarkPowerPointAddIn
                 link.Closed -= Link_Closed;
                 link.MessageReceived -= Link_MessageReceived;
                 Link1.Close();
-                Link2.Close();
+                // Link2 is not created yet when Link1 closes right after it starts.
+                Link2?.Close();
                 Link3?.Close();
                 // 通知上层，连接已断开
                 if (Interlocked.Exchange(ref m_closed, 1) == 0)
@@ -305,11 +306,10 @@ namespace MultipleMarkPowerPointAddIn
         public void Run()
         {
             // Connect blocks and retries until it succeeds or Close is called, so it runs off the
-            // caller's thread.
+            // caller's thread. The flag is set here, so a Close before the work item starts holds.
+            IsContinueConnect = true;
             ThreadPool.QueueUserWorkItem(a =>
             {
-                IsContinueConnect = true;
-
                 // 具体连接
                 Connect();
 
@@ -334,7 +334,8 @@ namespace MultipleMarkPowerPointAddIn
                     Link3 = CreateLink3();
                     StartLink(Link3, 2);
 
-                    // 开启定时器
+                    // 开启定时器，先释放上次运行的定时器
+                    m_timer?.Dispose();
                     m_timer = new Timer(b =>
                     {
                         Link3.EnqueueMessages(MessageMaker.MakeClientHeartbeatMessage(ClientID, SessionGuid, false));
@@ -342,6 +343,12 @@ namespace MultipleMarkPowerPointAddIn
                 }
 
                 LinksReady();
+
+                // A Close that came while the links were made found no ready client to close.
+                if (!IsContinueConnect)
+                {
+                    Close();
+                }
             });
         }
 
@@ -393,7 +400,7 @@ namespace MultipleMarkPowerPointAddIn
         public void Close()
         {
             // Stops a Connect loop that is still running. If the client never became ready, no
-            // links are closed here.
+            // links are closed here; Run closes them once they are ready.
             IsContinueConnect = false;
             if (!m_ready)
             {

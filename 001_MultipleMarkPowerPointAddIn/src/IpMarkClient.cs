@@ -63,7 +63,12 @@ namespace MultipleMarkPowerPointAddIn
                     }
                     catch (SocketException se)
                     {
-                        m_socket1.Shutdown(SocketShutdown.Both);
+                        // Shutdown throws if the peer has already dropped; Close must still run.
+                        try
+                        {
+                            m_socket1.Shutdown(SocketShutdown.Both);
+                        }
+                        catch { }
                         m_socket1.Close();
                         m_socket2.Close();
                         Log.Info($"命令套接字连接失败，1秒后重试，返回值：{se.ErrorCode}，终结点：{ipe}");
@@ -82,8 +87,12 @@ namespace MultipleMarkPowerPointAddIn
                         }
                         catch (SocketException se)
                         {
-                            m_socket1.Shutdown(SocketShutdown.Both);
-                            m_socket2.Shutdown(SocketShutdown.Both);
+                            try
+                            {
+                                m_socket1.Shutdown(SocketShutdown.Both);
+                                m_socket2.Shutdown(SocketShutdown.Both);
+                            }
+                            catch { }
                             m_socket1.Close();
                             m_socket2.Close();
                             m_socket3.Close();

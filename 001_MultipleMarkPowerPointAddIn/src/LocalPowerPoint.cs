@@ -22,9 +22,9 @@ namespace MultipleMarkPowerPointAddIn
             m_baseFolder = baseDic;
         }
 
-        public bool HasSlideShow { get { return m_ssoDic.Count > 0; } }
+        public bool HasSlideShow { get { lock (m_ssoDic) { return m_ssoDic.Count > 0; } } }
 
-        public List<ISlideShow> SlideShows { get { return m_ssoDic.Values.ToList(); } }
+        public List<ISlideShow> SlideShows { get { lock (m_ssoDic) { return m_ssoDic.Values.ToList(); } } }
 
         /// <summary>
         /// 创建

@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using Microsoft.Office.Interop.PowerPoint;
 using SOLLEVO.MarkProtocol;
@@ -78,6 +80,13 @@ namespace MultipleMarkPowerPointAddIn.Tests
                     display.Send(0, display.Maker.MakeServerSlidePreviousMessage("pc-1", Guid.Empty, show.Hwnd));
                     Assert.Equal(1, display.WaitFor<T716_0x0110>(0).PageNo);
                     Assert.Equal(1, window.View.CurrentShowPosition);
+
+                    // Connected again, the heartbeat link has one timer: after a beat, the next is 5 s away.
+                    display.Links[0].Close();
+                    display.WaitFor<T716_0x0001>(5);
+                    int beats = 1;
+                    Assert.Throws<TimeoutException>(() => display.Until((link, m) => link == 5 && m is T716_0x0001 && ++beats > 2, 6));
+                    Assert.Equal(2, beats);
                 }
                 finally
                 {
@@ -128,7 +137,10 @@ namespace MultipleMarkPowerPointAddIn.Tests
                     second.Links[0].Close();
                     Assert.Equal(window.HWND, second.WaitFor<T716_0x0101>(2).Hwnd);
                     window.View.Next();
+                    // The quit goes out as soon as the send thread takes it, within the 200 ms limit.
+                    var exit = Stopwatch.StartNew();
                     window.View.Exit();
+                    Assert.InRange(exit.ElapsedMilliseconds, 0, 180);
                     Assert.Single(second.Until((link, m) => link == 2 && m is T716_0x0100), x => x.Message is T716_0x0110);
                     Assert.Equal(4, second.Links.Count);
                     Assert.Equal(2, first.Links.Count);
@@ -137,6 +149,41 @@ namespace MultipleMarkPowerPointAddIn.Tests
                 {
                     addIn.Shutdown();
                 }
+            }
+        }
+
+        [Fact]
+        public void ShutdownRightAfterStartupLeavesNoLinkOpen()
+        {
+            using (var display = new Display(true))
+            {
+                Display.StartAddIn(Display.Arguments(display.Port, "RemoteIp"), true).Shutdown();
+                Thread.Sleep(1500);
+                lock (display.Links)
+                {
+                    // A link that the add-in closed reads as ended.
+                    Assert.All(display.Links, link => Assert.True(link.Poll(0, SelectMode.SelectRead) && link.Available == 0));
+                }
+            }
+        }
+
+        [Fact]
+        public void ASecondInstanceClearsOnlyTempFoldersOfEndedProcesses()
+        {
+            var slide = Path.Combine(AppFolder.TempFolder, "slide.png");
+            File.WriteAllBytes(slide, new byte[0]);
+            var ended = Directory.CreateDirectory(Path.Combine(AppFolder.TempFolder, "..", "26.01.01,00-00-00,0000000_" + int.MaxValue)).FullName;
+            var second = AppDomain.CreateDomain("second", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                // Its first folder read starts its cleanup on the thread pool.
+                second.DoCallBack(() => { var folder = AppFolder.TempFolder; Thread.Sleep(1000); });
+                Assert.False(Directory.Exists(ended));
+                Assert.True(File.Exists(slide));
+            }
+            finally
+            {
+                AppDomain.Unload(second);
             }
         }
 
