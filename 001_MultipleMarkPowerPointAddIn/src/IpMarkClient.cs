@@ -102,6 +102,14 @@ namespace MultipleMarkPowerPointAddIn
                         }
                         Log.Info($"心跳套接字连接成功，ID为：{m_socket3.Handle.ToInt32()}，终结点：{ipe}");
                     }
+
+                    // A Close that came while connecting finds no links to close these sockets.
+                    if (!IsContinueConnect)
+                    {
+                        m_socket1.Close();
+                        m_socket2.Close();
+                        m_socket3?.Close();
+                    }
                 }
                 catch (Exception e)
                 {

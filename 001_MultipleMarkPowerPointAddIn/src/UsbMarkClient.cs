@@ -108,6 +108,17 @@ namespace MultipleMarkPowerPointAddIn
                         }
                         Log.Info($"心跳套接字连接成功，ID为：{m_socketID3}，终结点：{ipe}");
                     }
+
+                    // A Close that came while connecting finds no links to close these sockets.
+                    if (!IsContinueConnect)
+                    {
+                        UsbSocket.TcpClose(m_socketID1);
+                        UsbSocket.TcpClose(m_socketID2);
+                        if (!IsT716)
+                        {
+                            UsbSocket.TcpClose(m_socketID3);
+                        }
+                    }
                 }
                 catch (Exception e)
                 {

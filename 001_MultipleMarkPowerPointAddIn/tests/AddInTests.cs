@@ -66,9 +66,12 @@ namespace MultipleMarkPowerPointAddIn.Tests
                     display.WaitFor<T716_0x0001>(2);
 
                     var window = new Presentation(addIn.Application, 3).SlideShowSettings.Run();
-                    var show = display.WaitFor<T716_0x0101>(0);
+                    // The show's start and the uploads go out on two links, in either order.
+                    bool shown = false, uploaded = false;
+                    var received = display.Until((link, m) => (shown |= m is T716_0x0101) & (uploaded |= link == 1 && m is T716_0x0200 i && i.PageNo == 3));
+                    var show = received.Select(x => x.Message).OfType<T716_0x0101>().Single();
                     Assert.Equal(new long[] { 3, 1, window.HWND }, new long[] { show.TotalPage, show.PageNo, show.Hwnd });
-                    var upload = display.Until((link, m) => link == 1 && m is T716_0x0200 i && i.PageNo == 3).Where(x => x.Link == 1).Select(x => x.Message).ToList();
+                    var upload = received.Where(x => x.Link == 1).Select(x => x.Message).ToList();
                     Assert.Equal(new ushort[] { 2, 0x0200, 2, 0x0200, 2, 0x0200 }, upload.Select(m => m.MessageType));
                     Assert.Equal(new[] { 1, 2, 3 }, upload.OfType<T716_0x0200>().Select(i => (int)i.PageNo));
                     Assert.All(upload.OfType<T716_0x0200>(), i => Assert.Equal(File.ReadAllBytes(i.ImageName), i.ImageBuffer));
@@ -159,11 +162,14 @@ namespace MultipleMarkPowerPointAddIn.Tests
             {
                 Display.StartAddIn(Display.Arguments(display.Port, "RemoteIp"), true).Shutdown();
                 Thread.Sleep(1500);
-                lock (display.Links)
+                // A link that the add-in closed reads as ended.
+                Assert.True(SpinWait.SpinUntil(() =>
                 {
-                    // A link that the add-in closed reads as ended.
-                    Assert.All(display.Links, link => Assert.True(link.Poll(0, SelectMode.SelectRead) && link.Available == 0));
-                }
+                    lock (display.Links)
+                    {
+                        return display.Links.All(link => link.Poll(0, SelectMode.SelectRead) && link.Available == 0);
+                    }
+                }, 5000));
             }
         }
 
