@@ -6,6 +6,7 @@ using System.Net;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace MultipleMarkPowerPointAddIn
 {
@@ -139,22 +140,25 @@ namespace MultipleMarkPowerPointAddIn
         }
 
         /// <summary>
-        /// 连接断开1秒后重新连接，除非插件正在关闭或客户端已被替换. The second lets the other
-        /// links of the client finish closing before new ones take their place.
+        /// 连接断开1秒后重新连接，除非插件正在关闭或客户端已被替换. The wait is off the closing
+        /// link's thread, so the other links of the client finish closing before new ones take
+        /// their place.
         /// </summary>
         void Client_Closed(object sender, EventArgs e)
         {
             var client = (IMarkClient)sender;
             Log.Info($"远程批注客户端已断开，内部错误：{client.IsInternalError}，1秒后重新连接");
-            Thread.Sleep(1000);
-            lock (m_syncRoot)
+            Task.Delay(1000).ContinueWith(task =>
             {
-                if (m_isShutdown || client != m_client)
+                lock (m_syncRoot)
                 {
-                    return;
+                    if (m_isShutdown || client != m_client)
+                    {
+                        return;
+                    }
                 }
-            }
-            client.Run();
+                client.Run();
+            });
         }
     }
 
