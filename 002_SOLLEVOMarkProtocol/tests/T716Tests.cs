@@ -67,10 +67,14 @@ namespace SOLLEVO.MarkProtocol.Tests
             var file = Path.GetTempFileName();
             File.WriteAllBytes(file, image);
 
+            var heartbeat = maker.MakeClientHeartbeatMessage("dongle-1", session, false);
             var messages = maker.MakeClientImageUploadMessage("dongle-1", session, false, 12, 5, Hwnd, 1920, 1080, file);
             var received = Receive(BaseMessageHandler.CreateMessageHandler(true, true), Join(messages));
 
             Assert.True(messages.Length > 1);
+            // The packets take the serial numbers that follow the last one used.
+            var serials = messages.Prepend(heartbeat).Cast<T716Message>().Select(m => (int)m.Header.MessageSerialNo).ToList();
+            Assert.Equal(Enumerable.Range(serials[0], serials.Count), serials);
             var body = (T716_0x0200)Assert.Single(received).Message;
             Assert.Equal(image, body.ImageBuffer);
             Assert.Equal(new object[] { Hwnd, (ushort)5, (ushort)1920, (ushort)1080, file },
