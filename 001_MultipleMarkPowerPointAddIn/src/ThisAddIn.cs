@@ -5,7 +5,6 @@ using System.IO;
 using System.Net;
 using System.Runtime.Serialization.Json;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace MultipleMarkPowerPointAddIn
