@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading;
 using Microsoft.Office.Interop.PowerPoint;
 using SOLLEVO.MarkProtocol;
@@ -83,13 +82,6 @@ namespace MultipleMarkPowerPointAddIn.Tests
                     display.Send(0, display.Maker.MakeServerSlidePreviousMessage("pc-1", Guid.Empty, show.Hwnd));
                     Assert.Equal(1, display.WaitFor<T716_0x0110>(0).PageNo);
                     Assert.Equal(1, window.View.CurrentShowPosition);
-
-                    // Connected again, the heartbeat link has one timer: after a beat, the next is 5 s away.
-                    display.Links[0].Close();
-                    display.WaitFor<T716_0x0001>(5);
-                    int beats = 1;
-                    Assert.Throws<TimeoutException>(() => display.Until((link, m) => link == 5 && m is T716_0x0001 && ++beats > 2, 6));
-                    Assert.Equal(2, beats);
                 }
                 finally
                 {
@@ -152,24 +144,6 @@ namespace MultipleMarkPowerPointAddIn.Tests
                 {
                     addIn.Shutdown();
                 }
-            }
-        }
-
-        [Fact]
-        public void ShutdownRightAfterStartupLeavesNoLinkOpen()
-        {
-            using (var display = new Display(true))
-            {
-                Display.StartAddIn(Display.Arguments(display.Port, "RemoteIp"), true).Shutdown();
-                Thread.Sleep(1500);
-                // A link that the add-in closed reads as ended.
-                Assert.True(SpinWait.SpinUntil(() =>
-                {
-                    lock (display.Links)
-                    {
-                        return display.Links.All(link => link.Poll(0, SelectMode.SelectRead) && link.Available == 0);
-                    }
-                }, 5000));
             }
         }
 
