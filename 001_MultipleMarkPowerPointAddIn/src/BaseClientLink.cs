@@ -7,10 +7,10 @@ namespace MultipleMarkPowerPointAddIn
 {
     /// <summary>
     /// Each link runs a receive thread, which hands bytes to the message handler, and a send
-    /// thread, which drains the queue and sends T716 heartbeats. m_conntected is 1 while open, and
+    /// thread, which drains the queue and sends T716 heartbeats. m_connected is 1 while open, and
     /// Close sets it to 0.
     /// </summary>
-    abstract class BaseClientLink : IMarkClienLink, IMarkMessageReceived
+    abstract class BaseClientLink : IMarkClientLink, IMarkMessageReceived
     {
         /// <summary>
         /// A single Receive reads at most 32768 bytes. The received slice is copied out before
@@ -20,7 +20,7 @@ namespace MultipleMarkPowerPointAddIn
 
         private Thread m_threadReceive;
 
-        private int m_conntected = 1;
+        private int m_connected = 1;
 
         private Thread m_threadSend;
 
@@ -49,7 +49,7 @@ namespace MultipleMarkPowerPointAddIn
 
         public event EventHandler<MessageReceivedEventArgs> MessageReceived;
 
-        public bool Connected => m_conntected == 1;
+        public bool Connected => m_connected == 1;
 
         public bool IsInternalError { get; private set; }
 
@@ -78,7 +78,7 @@ namespace MultipleMarkPowerPointAddIn
         private void ThreadReceive()
         {
             Log.Info($"[{LinkID}]接收线程已启动");
-            while (m_conntected == 1)
+            while (m_connected == 1)
             {
                 int count = 0;
                 try
@@ -134,7 +134,7 @@ namespace MultipleMarkPowerPointAddIn
 
             int heartbeatCounter = 0;
 
-            while (m_conntected == 1)
+            while (m_connected == 1)
             {
                 IMarkMessage message = null;
                 lock (this.m_sendQueue)
@@ -195,7 +195,7 @@ namespace MultipleMarkPowerPointAddIn
         {
             // After Close, new messages are discarded without notice. A null element inside the
             // array is still queued.
-            if (m_conntected == 0)
+            if (m_connected == 0)
             {
                 return;
             }
@@ -216,7 +216,7 @@ namespace MultipleMarkPowerPointAddIn
 
         public virtual void ForceSendMessage(IMarkMessage message)
         {
-            if (m_conntected == 0)
+            if (m_connected == 0)
             {
                 return;
             }
@@ -235,7 +235,7 @@ namespace MultipleMarkPowerPointAddIn
         {
             // The exchange ensures that only the first of several concurrent callers raises
             // Closed.
-            if (Interlocked.Exchange(ref m_conntected, 0) == 1)
+            if (Interlocked.Exchange(ref m_connected, 0) == 1)
             {
                 Closed?.Invoke(this, EventArgs.Empty);
             }
@@ -245,7 +245,7 @@ namespace MultipleMarkPowerPointAddIn
         {
             // Set back to 1 before the threads start, so a link closed before Start is open again,
             // and one closed after it stays closed.
-            m_conntected = 1;
+            m_connected = 1;
             StartReceive();
             StartSend();
         }

@@ -45,9 +45,9 @@ namespace MultipleMarkPowerPointAddIn
         }
 
         protected IMarkMessageMaker MessageMaker { get; }
-        protected IMarkClienLink Link1 { get; private set; }
-        protected IMarkClienLink Link2 { get; private set; }
-        protected IMarkClienLink Link3 { get; private set; }
+        protected IMarkClientLink Link1 { get; private set; }
+        protected IMarkClientLink Link2 { get; private set; }
+        protected IMarkClientLink Link3 { get; private set; }
 
         protected string ClientID { get; }
         protected abstract MarkClientType ClientType { get; }
@@ -157,7 +157,7 @@ namespace MultipleMarkPowerPointAddIn
         /// </summary>
         private void Link_Closed(object sender, EventArgs e)
         {
-            var link = sender as IMarkClienLink;
+            var link = sender as IMarkClientLink;
             if (link != null)
             {
                 link.Closed -= Link_Closed;
@@ -207,15 +207,15 @@ namespace MultipleMarkPowerPointAddIn
                     }
                     else if (e.Message.MessageType == 0x8200)
                     {
-                        var message1 = e.Message as T716_0x8200;
-                        if (message1 != null)
+                        var imageRequest = e.Message as T716_0x8200;
+                        if (imageRequest != null)
                         {
-                            var imageFile = slideShow.SaveAsImage(message1.PageNo, message1.Width, message1.Height);
+                            var imageFile = slideShow.SaveAsImage(imageRequest.PageNo, imageRequest.Width, imageRequest.Height);
                             // A local client renders the image but does not upload it; only remote
                             // clients send it back over Link2.
                             if (ClientType != MarkClientType.Local)
                             {
-                                var messages = MessageMaker.MakeClientImageUploadMessage(ClientID, SessionGuid, false, slideShow.SlideCount, (int)message1.PageNo, slideShow.Hwnd, (int)message1.Width, (int)message1.Height, imageFile);
+                                var messages = MessageMaker.MakeClientImageUploadMessage(ClientID, SessionGuid, false, slideShow.SlideCount, (int)imageRequest.PageNo, slideShow.Hwnd, (int)imageRequest.Width, (int)imageRequest.Height, imageFile);
                                 // T716
                                 Link2.EnqueueMessages(messages);
                             }
@@ -259,7 +259,7 @@ namespace MultipleMarkPowerPointAddIn
         /// the first queued message authenticates the link, with linkType 0, 1 or 2 telling the
         /// display which role this link has.
         /// </summary>
-        void StartLink(IMarkClienLink link, int linkType)
+        void StartLink(IMarkClientLink link, int linkType)
         {
             link.MessageReceived += Link_MessageReceived;
             link.Closed += Link_Closed;
@@ -361,19 +361,19 @@ namespace MultipleMarkPowerPointAddIn
         /// 用于PPT上屏
         /// 如果是本地批注或IP方式的远程批注，可能以局域网方式建立连接
         /// </summary>
-        protected abstract IMarkClienLink CreateLink1();
+        protected abstract IMarkClientLink CreateLink1();
 
         /// <summary>
         /// 用于接收数据请求（白板、Padpro图片请求;XML、T716图片）
         /// 如果是本地批注或IP方式的远程批注，可能以局域网方式建立连接
         /// </summary>
-        protected abstract IMarkClienLink CreateLink2();
+        protected abstract IMarkClientLink CreateLink2();
 
         /// <summary>
         /// 用于心跳维护（T716使用自有协议，无心跳Link）
         /// 必定以IP方式建立连接
         /// </summary>
-        protected abstract IMarkClienLink CreateLink3();
+        protected abstract IMarkClientLink CreateLink3();
 
         /// <summary>
         /// Unsubscribing here stops new shows from being reported until the next LinksReady.

@@ -15,7 +15,7 @@ namespace MultipleMarkPowerPointAddIn
         RemoteIp
     }
 
-    interface IMarkClienLink : IMarkMessageReceived
+    interface IMarkClientLink : IMarkMessageReceived
     {
         int LinkID { get; }
         bool Connected { get; }

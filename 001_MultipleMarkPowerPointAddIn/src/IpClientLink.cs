@@ -14,7 +14,7 @@ namespace MultipleMarkPowerPointAddIn
         readonly Socket m_socket;
         int m_closed = 0;
 
-        public IpClientLink(string dongleID, Guid dongleGuid, Socket socket, bool is716) : base(dongleID, dongleGuid, is716)
+        public IpClientLink(string dongleID, Guid dongleGuid, Socket socket, bool isT716) : base(dongleID, dongleGuid, isT716)
         {
             m_socket = socket;
             // The OS socket handle serves as the link ID in log lines.

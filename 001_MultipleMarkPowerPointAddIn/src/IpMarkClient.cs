@@ -120,17 +120,17 @@ namespace MultipleMarkPowerPointAddIn
                 break;
             }
         }
-        protected override IMarkClienLink CreateLink1()
+        protected override IMarkClientLink CreateLink1()
         {
             return new LocalClientLink(ClientID, SessionGuid, m_socket1, IsT716);
         }
 
-        protected override IMarkClienLink CreateLink2()
+        protected override IMarkClientLink CreateLink2()
         {
             return new LocalClientLink(ClientID, SessionGuid, m_socket2, IsT716);
         }
 
-        protected override IMarkClienLink CreateLink3()
+        protected override IMarkClientLink CreateLink3()
         {
             return new LocalClientLink(ClientID, SessionGuid, m_socket3, IsT716);
         }
@@ -138,8 +138,8 @@ namespace MultipleMarkPowerPointAddIn
 
     class LocalClientLink : IpClientLink
     {
-        public LocalClientLink(string dongleID, Guid dongleGuid, Socket socket, bool is716)
-            : base(dongleID, dongleGuid, socket, is716)
+        public LocalClientLink(string dongleID, Guid dongleGuid, Socket socket, bool isT716)
+            : base(dongleID, dongleGuid, socket, isT716)
         {
         }
     }

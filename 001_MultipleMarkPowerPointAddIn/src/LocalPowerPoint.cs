@@ -13,18 +13,18 @@ namespace MultipleMarkPowerPointAddIn
         /// Key is the show's window handle, which is how display commands find their show. Every
         /// access holds a lock on this dictionary.
         /// </summary>
-        readonly Dictionary<IntPtr, ISlideShow> m_ssoDic
+        readonly Dictionary<IntPtr, ISlideShow> m_slideShowDic
             = new Dictionary<IntPtr, ISlideShow>();
         public event EventHandler<SlideShownEventArgs> SlideShown;
 
-        public LocalPowerPoint(string baseDic)
+        public LocalPowerPoint(string baseFolder)
         {
-            m_baseFolder = baseDic;
+            m_baseFolder = baseFolder;
         }
 
-        public bool HasSlideShow { get { lock (m_ssoDic) { return m_ssoDic.Count > 0; } } }
+        public bool HasSlideShow { get { lock (m_slideShowDic) { return m_slideShowDic.Count > 0; } } }
 
-        public List<ISlideShow> SlideShows { get { lock (m_ssoDic) { return m_ssoDic.Values.ToList(); } } }
+        public List<ISlideShow> SlideShows { get { lock (m_slideShowDic) { return m_slideShowDic.Values.ToList(); } } }
 
         /// <summary>
         /// 创建
@@ -32,14 +32,14 @@ namespace MultipleMarkPowerPointAddIn
         public void CreateSlideShow(SlideShowWindow window, IntPtr hwnd)
         {
             LocalSlideShow slideShow = null;
-            lock (m_ssoDic)
+            lock (m_slideShowDic)
             {
                 // 创建PowerPoint窗口对象
-                if (!m_ssoDic.ContainsKey(hwnd))
+                if (!m_slideShowDic.ContainsKey(hwnd))
                 {
                     slideShow = new LocalSlideShow(window, hwnd, m_baseFolder);
                     slideShow.Exited += SlideShow_Exited;
-                    m_ssoDic[hwnd] = slideShow;
+                    m_slideShowDic[hwnd] = slideShow;
                 }
             }
             if (slideShow != null)
@@ -62,9 +62,9 @@ namespace MultipleMarkPowerPointAddIn
         /// </summary>
         public bool TryGetSlideShow(IntPtr hwnd, out ISlideShow slideShow)
         {
-            lock (m_ssoDic)
+            lock (m_slideShowDic)
             {
-                return m_ssoDic.TryGetValue(hwnd, out slideShow);
+                return m_slideShowDic.TryGetValue(hwnd, out slideShow);
             }
         }
 
@@ -77,9 +77,9 @@ namespace MultipleMarkPowerPointAddIn
             var slideShow = sender as LocalSlideShow;
             if (slideShow != null)
             {
-                lock (m_ssoDic)
+                lock (m_slideShowDic)
                 {
-                    m_ssoDic.Remove(slideShow.Handle);
+                    m_slideShowDic.Remove(slideShow.Handle);
                 }
                 slideShow.Exited -= SlideShow_Exited;
             }

@@ -11,7 +11,7 @@ namespace MultipleMarkPowerPointAddIn
     /// </summary>
     class RemoteIpClientLink : IpClientLink
     {
-        public RemoteIpClientLink(string dongleID, Guid dongleGuid, Socket socket, bool is716) : base(dongleID, dongleGuid, socket, is716)
+        public RemoteIpClientLink(string dongleID, Guid dongleGuid, Socket socket, bool isT716) : base(dongleID, dongleGuid, socket, isT716)
         {
         }
     }

@@ -130,17 +130,17 @@ namespace MultipleMarkPowerPointAddIn
             }
         }
 
-        protected override IMarkClienLink CreateLink1()
+        protected override IMarkClientLink CreateLink1()
         {
             return new UsbClientLink(ClientID, SessionGuid, m_socketID1, IsT716);
         }
 
-        protected override IMarkClienLink CreateLink2()
+        protected override IMarkClientLink CreateLink2()
         {
             return new UsbClientLink(ClientID, SessionGuid, m_socketID2, IsT716);
         }
 
-        protected override IMarkClienLink CreateLink3()
+        protected override IMarkClientLink CreateLink3()
         {
             return new UsbClientLink(ClientID, SessionGuid, m_socketID3, IsT716);
         }

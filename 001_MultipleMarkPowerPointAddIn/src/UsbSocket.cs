@@ -77,10 +77,10 @@ namespace MultipleMarkPowerPointAddIn
         /// </summary>
         public static string GetDongleID()
         {
-            IntPtr ip;
-            if (GetDongleUuid(out ip) == 0)
+            IntPtr uuid;
+            if (GetDongleUuid(out uuid) == 0)
             {
-                return Marshal.PtrToStringAnsi(ip);
+                return Marshal.PtrToStringAnsi(uuid);
             }
             else
             {

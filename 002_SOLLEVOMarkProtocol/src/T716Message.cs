@@ -124,7 +124,7 @@ namespace SOLLEVO.MarkProtocol {
             }
 
             ushort totalMessageCount = 1;
-            var serialNoQuery = new Queue<ushort>();
+            var serialNoQueue = new Queue<ushort>();
 
             if(totalLength > 0x3FFF) {
                 totalMessageCount = (ushort)(totalLength / 0x3FFF);
@@ -135,21 +135,21 @@ namespace SOLLEVO.MarkProtocol {
 
                 var serialQuery = PacketUtility.GetMessageSerialNo((int)totalMessageCount);
                 foreach (var item in serialQuery) {
-                    serialNoQuery.Enqueue(item);
+                    serialNoQueue.Enqueue(item);
                 }
             } else {
-                serialNoQuery.Enqueue(PacketUtility.GetMessageSerialNo());
+                serialNoQueue.Enqueue(PacketUtility.GetMessageSerialNo());
             }
 
-            ushort totalCount = (ushort)serialNoQuery.Count;
-            ushort totalSerialNo = 1;
-            int cutLenght = 0;
+            ushort totalCount = (ushort)serialNoQueue.Count;
+            ushort packetNo = 1;
+            int cutLength = 0;
 
-            while (serialNoQuery.Count > 0) {
+            while (serialNoQueue.Count > 0) {
                 var message = new T716Message();
 
                 message.Header.MessageType = messageBody.MessageType;
-                message.Header.MessageSerialNo = serialNoQuery.Dequeue();
+                message.Header.MessageSerialNo = serialNoQueue.Dequeue();
 
                 message.Header.MessageBodyLength = totalLength > 0x3FFF ? 
                     0x3FFF : totalLength;
@@ -161,19 +161,19 @@ namespace SOLLEVO.MarkProtocol {
                     message.Header.IsPacket = true;
 
                     message.Header.MessagePacketTotalCount = totalCount;
-                    message.Header.MessagePacketNo = totalSerialNo++;
+                    message.Header.MessagePacketNo = packetNo++;
                 }
 
                 if(message.Header.MessageBodyLength > 0 && bodyBytes != null) {
                     var bytes = new byte[message.Header.MessageBodyLength];
 
-                    Buffer.BlockCopy(bodyBytes, cutLenght, bytes, 0, message.Header.MessageBodyLength);
+                    Buffer.BlockCopy(bodyBytes, cutLength, bytes, 0, message.Header.MessageBodyLength);
 
                     message.BodyBuffer = bytes;
                 }
 
                 totalLength -= message.Header.MessageBodyLength;
-                cutLenght += message.Header.MessageBodyLength;
+                cutLength += message.Header.MessageBodyLength;
 
                 messages.Add(message);
             }

@@ -54,26 +54,26 @@ namespace SOLLEVO.MarkProtocol {
         /// <param name="messageType"></param>
         /// <returns></returns>
         private static Type GetT716MessageBodyType(ushort messageType) {
-            Type messageType0 = null;
+            Type messageBodyType = null;
             if (T716MessageBodyCache.ContainsKey(messageType)) {
-                messageType0 = T716MessageBodyCache[messageType];
+                messageBodyType = T716MessageBodyCache[messageType];
             } else {
                 lock (T716MessageBodyCache) {
                     if (T716MessageBodyCache.ContainsKey(messageType)) {
-                        messageType0 = T716MessageBodyCache[messageType];
+                        messageBodyType = T716MessageBodyCache[messageType];
                     } else {
                         var assembly = System.Reflection.Assembly.GetExecutingAssembly();
                         var currentMethod = System.Reflection.MethodBase.GetCurrentMethod();
-                        messageType0 = assembly.GetType($"{currentMethod.DeclaringType.Namespace}.T716_0x{messageType:X4}");
-                        T716MessageBodyCache[messageType] = messageType0;
+                        messageBodyType = assembly.GetType($"{currentMethod.DeclaringType.Namespace}.T716_0x{messageType:X4}");
+                        T716MessageBodyCache[messageType] = messageBodyType;
                     }
                 }
             }
-            if (messageType0 == null) {
+            if (messageBodyType == null) {
                 throw new Exception("未知消息ID：" + messageType.ToString());
             }
 
-            return messageType0;
+            return messageBodyType;
         }
     }
 }
