@@ -16,7 +16,7 @@ namespace MultipleMarkPowerPointAddIn
         /// A single Receive reads at most 32768 bytes. The received slice is copied out before
         /// handling so this buffer can be reused.
         /// </summary>
-        private readonly byte[] m_buffer = new byte[32768];
+        private readonly byte[] m_buffer = new byte[BaseMarkClient.BufferSize];
 
         private Thread m_threadReceive;
 

@@ -188,24 +188,24 @@ namespace MultipleMarkPowerPointAddIn
                 ISlideShow slideShow;
                 if (PowerPoint.TryGetSlideShow(new IntPtr(message.Hwnd), out slideShow))
                 {
-                    if (e.Message.MessageType == 0x8100)
+                    if (e.Message.MessageType == T716Constant.ServerSlideQuit)
                     {
                         // 关闭放映
                         slideShow.Exit();
                     }
-                    else if (e.Message.MessageType == 0x8112)
+                    else if (e.Message.MessageType == T716Constant.ServerSlideNext)
                     {
                         slideShow.Next();
                     }
-                    else if (e.Message.MessageType == 0x8111)
+                    else if (e.Message.MessageType == T716Constant.ServerSlidePrevious)
                     {
                         slideShow.Previous();
                     }
-                    else if (e.Message.MessageType == 0x8113)
+                    else if (e.Message.MessageType == T716Constant.ServerSlideActivate)
                     {
                         slideShow.Activate();
                     }
-                    else if (e.Message.MessageType == 0x8200)
+                    else if (e.Message.MessageType == T716Constant.ServerRequestImage)
                     {
                         var imageRequest = e.Message as T716_0x8200;
                         if (imageRequest != null)

@@ -8,7 +8,7 @@ namespace SOLLEVO.MarkProtocol {
         /// </summary>
         public override ushort MessageType {
             get {
-                return 0x0001;
+                return T716Constant.ClientHeartbeat;
             }
         }
     }

@@ -11,7 +11,7 @@ namespace SOLLEVO.MarkProtocol {
         /// </summary>
         public override ushort MessageType {
             get {
-                return 0x0002;
+                return T716Constant.ClientAuthenticate;
             }
         }
 

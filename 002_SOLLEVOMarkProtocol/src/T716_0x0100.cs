@@ -10,7 +10,7 @@ namespace SOLLEVO.MarkProtocol
     {
         public override ushort MessageType
         {
-            get { return 0x0100; }
+            get { return T716Constant.ClientSlideQuit; }
         }
 
         public T716_0x0100()

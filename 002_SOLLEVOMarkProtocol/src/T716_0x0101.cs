@@ -12,7 +12,7 @@ namespace SOLLEVO.MarkProtocol
     {
         public override ushort MessageType
         {
-            get { return 0x0101; }
+            get { return T716Constant.ClientSlideShow; }
         }
 
         public ushort TotalPage { get; set; }

@@ -10,7 +10,7 @@ namespace SOLLEVO.MarkProtocol
     {
         public override ushort MessageType
         {
-            get { return 0x0110; }
+            get { return T716Constant.ClientSlideNext; }
         }
 
         public ushort PageNo { get; set; }

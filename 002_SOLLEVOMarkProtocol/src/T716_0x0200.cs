@@ -13,7 +13,7 @@ namespace SOLLEVO.MarkProtocol
     {
         public override ushort MessageType
         {
-            get { return 0x0200; }
+            get { return T716Constant.ClientUploadImage; }
         }
 
         public ushort PageNo { get; set; }

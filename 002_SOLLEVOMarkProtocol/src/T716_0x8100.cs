@@ -10,7 +10,7 @@ namespace SOLLEVO.MarkProtocol
     {
         public override ushort MessageType
         {
-            get { return 0x8100; }
+            get { return T716Constant.ServerSlideQuit; }
         }
 
         public T716_0x8100()

@@ -10,7 +10,7 @@ namespace SOLLEVO.MarkProtocol
     {
         public override ushort MessageType
         {
-            get { return 0x8111; }
+            get { return T716Constant.ServerSlidePrevious; }
         }
 
         public T716_0x8111()

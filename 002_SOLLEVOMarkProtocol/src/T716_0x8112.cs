@@ -10,7 +10,7 @@ namespace SOLLEVO.MarkProtocol
     {
         public override ushort MessageType
         {
-            get { return 0x8112; }
+            get { return T716Constant.ServerSlideNext; }
         }
 
         public T716_0x8112()

@@ -10,7 +10,7 @@ namespace SOLLEVO.MarkProtocol
     {
         public override ushort MessageType
         {
-            get { return 0x8113; }
+            get { return T716Constant.ServerSlideActivate; }
         }
 
         public T716_0x8113()

@@ -10,7 +10,7 @@ namespace SOLLEVO.MarkProtocol
     {
         public override ushort MessageType
         {
-            get { return 0x8200; }
+            get { return T716Constant.ServerRequestImage; }
         }
 
         public ushort PageNo { get; set; }
