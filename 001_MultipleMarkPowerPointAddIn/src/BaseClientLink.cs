@@ -37,7 +37,7 @@ namespace MultipleMarkPowerPointAddIn
             // The handler is subscribed before Start launches any thread, so no received message
             // is dropped.
             MessageHandler = BaseMessageHandler.CreateMessageHandler(isT716,false);
-            ((IMarkMessageReceived)MessageHandler).MessageReceived += MessageHandler_MessageReceived;
+            MessageHandler.MessageReceived += MessageHandler_MessageReceived;
             MessageMaker = BaseMessageMaker.GetMessageMaker(isT716);
         }
 

@@ -215,7 +215,7 @@ namespace MultipleMarkPowerPointAddIn
                             // clients send it back over Link2.
                             if (ClientType != MarkClientType.Local)
                             {
-                                var messages = MessageMaker.MakeClientImageUploadMessage(ClientID, SessionGuid, false, slideShow.SlideCount, (int)imageRequest.PageNo, slideShow.Hwnd, (int)imageRequest.Width, (int)imageRequest.Height, imageFile);
+                                var messages = MessageMaker.MakeClientImageUploadMessage(ClientID, SessionGuid, false, slideShow.SlideCount, imageRequest.PageNo, slideShow.Hwnd, imageRequest.Width, imageRequest.Height, imageFile);
                                 // T716
                                 Link2.EnqueueMessages(messages);
                             }
@@ -224,7 +224,7 @@ namespace MultipleMarkPowerPointAddIn
                 }
                 else
                 {
-                    Log.Info($"TryGetSlideShow Fail: {(e.Message as T716ShowMessageBody).Hwnd}");
+                    Log.Info($"TryGetSlideShow Fail: {message.Hwnd}");
                 }
             }
         }

@@ -133,7 +133,7 @@ namespace SOLLEVO.MarkProtocol {
                     totalMessageCount += 1;
                 }
 
-                var serialQuery = PacketUtility.GetMessageSerialNo((int)totalMessageCount);
+                var serialQuery = PacketUtility.GetMessageSerialNo(totalMessageCount);
                 foreach (var item in serialQuery) {
                     serialNoQueue.Enqueue(item);
                 }

@@ -79,8 +79,7 @@ namespace SOLLEVO.MarkProtocol {
 
                     ushort messageLengthPacketFlag = Endian.ToBigEndianUInt16(reader.ReadBytes(2));
 
-                    var bytes = reader.ReadBytes(16);
-                    SessionGuid = new System.Guid(bytes);
+                    SessionGuid = new System.Guid(reader.ReadBytes(16));
 
                     Platform = reader.ReadByte();
 

@@ -109,9 +109,7 @@ namespace SOLLEVO.MarkProtocol {
 
                 var messageBody = new T716_0x0200(hwnd, (ushort)pageNo, (ushort)width, (ushort)height, filePath, bytes);
 
-                var messages = MakeT716MessageMultiPackets(sessionGuid, (byte)SenderPlatform.Windows, messageBody);
-
-                arr = messages;                
+                arr = MakeT716MessageMultiPackets(sessionGuid, (byte)SenderPlatform.Windows, messageBody);
             }
             
             return arr;

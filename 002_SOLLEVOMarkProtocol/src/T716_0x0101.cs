@@ -120,8 +120,8 @@ namespace SOLLEVO.MarkProtocol
                     ushort length = (ushort)bytes.Length;
                     if (BitConverter.IsLittleEndian)
                     {
-                        writer.Write(Endian.ToBigEndianBytes((ushort)TotalPage));
-                        writer.Write(Endian.ToBigEndianBytes((ushort)PageNo));
+                        writer.Write(Endian.ToBigEndianBytes(TotalPage));
+                        writer.Write(Endian.ToBigEndianBytes(PageNo));
                         writer.Write(IsFake);
                         writer.Write(Endian.ToBigEndianBytes(Hwnd));
                         writer.Write(Endian.ToBigEndianBytes(Left));
@@ -132,8 +132,8 @@ namespace SOLLEVO.MarkProtocol
                     }
                     else
                     {
-                        writer.Write((ushort)TotalPage);
-                        writer.Write((ushort)PageNo);
+                        writer.Write(TotalPage);
+                        writer.Write(PageNo);
                         writer.Write(IsFake);
                         writer.Write(Hwnd);
                         writer.Write(Left);
