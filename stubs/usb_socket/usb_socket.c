@@ -1,7 +1,7 @@
 /*
  * Stand-in for usb_socket.dll, the native library of the USB dongle through which the add-in reaches the
  * display. The dongle is a device and can't be had here: this library does its work over ordinary TCP,
- * with only the entry points that the add-in calls (001_MultipleMarkPowerPointAddIn/src/UsbSocket.cs).
+ * with only the entry points that the add-in calls (MultipleMarkPowerPointAddIn/src/UsbSocket.cs).
  *
  * One setting, read from the environment: USB_DONGLE_DISPLAY_IP, the display's IP address that the
  * dongle reports. Unset means no dongle is plugged in.
